@@ -223,7 +223,7 @@ namespace Selvaren.Services
             // order.
             if (!long.TryParse(specimenKey, NumberStyles.Integer, CultureInfo.InvariantCulture, out var talrolioId) || talrolioId <= 0)
                 return null;
-            return await _orders.GetOrderByTalrolioIdAsync(talrolioId);
+            return await _orders.GetOrderByUritIdAsync(talrolioId);
         }
 
         private async Task<SelvarenFlushCandidate> BuildCandidateAsync(string specimenKey)
@@ -290,13 +290,13 @@ namespace Selvaren.Services
                 ReceivedInstrumentCodes = instrumentCodes
             };
 
-            // The order's own TalrolioId is preferred when positive. Otherwise the numeric
+            // The order's own UritId is preferred when positive. Otherwise the numeric
             // specimen key is used, and it is null for non-numeric keys.
             return new SelvarenFlushCandidate
             {
                 SpecimenKey = specimenKey,
                 CombinedRaw = raw.ToString(),
-                OrderTalrolioId = order?.TalrolioId > 0 ? order.TalrolioId : talrolioId,
+                OrderTalrolioId = order?.UritId > 0 ? order.UritId : talrolioId,
                 OrderUuid = order?.Uuid,
                 Result = analysis
             };

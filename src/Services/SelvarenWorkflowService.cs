@@ -161,7 +161,7 @@ namespace Selvaren.Services
                     foreach (var order in response.Data)
                     {
                         // Проверяем, не добавлено ли уже задание
-                        if (!_orderQueue.ContainsOrder(order.TalrolioId))
+                        if (!_orderQueue.ContainsOrder(order.UritId))
                         {
                             try
                             {
@@ -178,7 +178,7 @@ namespace Selvaren.Services
                                 else
                                 {
                                     // Задание остаётся в очереди и ждёт Q-запроса прибора.
-                                    OnStatusChanged($"Заказ {order.TalrolioId} в очереди, ожидает Q-запроса прибора (push выключен)");
+                                    OnStatusChanged($"Заказ {order.UritId} в очереди, ожидает Q-запроса прибора (push выключен)");
                                 }
                             }
                             catch (DatabaseException dbEx)
@@ -187,7 +187,7 @@ namespace Selvaren.Services
                                 {
                                     ErrorCode = dbEx.ErrorCode,
                                     Uuid = order.Uuid,
-                                    TalrolioId = order.TalrolioId
+                                    TalrolioId = order.UritId
                                 });
                             }
                             catch (Exception ex)
@@ -196,7 +196,7 @@ namespace Selvaren.Services
                                 {
                                     ErrorCode = "RAErr017",
                                     Uuid = order.Uuid,
-                                    TalrolioId = order.TalrolioId
+                                    TalrolioId = order.UritId
                                 });
                             }
                         }
@@ -245,7 +245,7 @@ namespace Selvaren.Services
                     // The order is marked SENT before the analyzer is contacted. Every later
                     // failure overwrites this with ERROR and its reason. If this first update
                     // fails, the method returns with the status unchanged.
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "SENT");
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "SENT");
                 }
                 catch (DatabaseException dbEx)
                 {
@@ -253,7 +253,7 @@ namespace Selvaren.Services
                     {
                         ErrorCode = dbEx.ErrorCode,
                         Uuid = order.Uuid,
-                        TalrolioId = order.TalrolioId
+                        TalrolioId = order.UritId
                     });
                     return;
                 }
@@ -262,12 +262,12 @@ namespace Selvaren.Services
                 if (!_astmSender.IsAvailable)
                 {
                     const string connError = "Анализатор не подключен (TCP)";
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", connError);
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", connError);
                     OnError(new InvalidOperationException(connError), new ErrorContext
                     {
                         ErrorCode = "RAErr021",
                         Uuid = order.Uuid,
-                        TalrolioId = order.TalrolioId
+                        TalrolioId = order.UritId
                     });
                     return;
                 }
@@ -280,12 +280,12 @@ namespace Selvaren.Services
                 }
                 catch (Exception ex)
                 {
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", ex.Message);
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", ex.Message);
                     OnError(ex, new ErrorContext
                     {
                         ErrorCode = "RAErr020",
                         Uuid = order.Uuid,
-                        TalrolioId = order.TalrolioId
+                        TalrolioId = order.UritId
                     });
                     return;
                 }
@@ -298,12 +298,12 @@ namespace Selvaren.Services
                 }
                 catch (Exception ex)
                 {
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", ex.Message);
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", ex.Message);
                     OnError(ex, new ErrorContext
                     {
                         ErrorCode = "RAErr020",
                         Uuid = order.Uuid,
-                        TalrolioId = order.TalrolioId
+                        TalrolioId = order.UritId
                     });
                     return;
                 }
@@ -317,12 +317,12 @@ namespace Selvaren.Services
                 if (!ackReceived)
                 {
                     const string ackErr = "Таймаут ожидания ACK после ENQ";
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", ackErr);
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", ackErr);
                     OnError(new TimeoutException(ackErr), new ErrorContext
                     {
                         ErrorCode = "RAErr021",
                         Uuid = order.Uuid,
-                        TalrolioId = order.TalrolioId,
+                        TalrolioId = order.UritId,
                         AstmMessage = astmBytes
                     });
                     return;
@@ -335,12 +335,12 @@ namespace Selvaren.Services
                     if (!ackReceived)
                     {
                         const string ackErr = "Таймаут ожидания ACK после блока ASTM";
-                        await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", ackErr);
+                        await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", ackErr);
                         OnError(new TimeoutException(ackErr), new ErrorContext
                         {
                             ErrorCode = "RAErr021",
                             Uuid = order.Uuid,
-                            TalrolioId = order.TalrolioId,
+                            TalrolioId = order.UritId,
                             AstmMessage = astmBytes
                         });
                         return;
@@ -351,19 +351,19 @@ namespace Selvaren.Services
                 if (!eotSent)
                 {
                     const string eotErr = "Не удалось отправить EOT после ASTM-сообщения";
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", eotErr);
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", eotErr);
                     OnError(new InvalidOperationException(eotErr), new ErrorContext
                     {
                         ErrorCode = "RAErr021",
                         Uuid = order.Uuid,
-                        TalrolioId = order.TalrolioId,
+                        TalrolioId = order.UritId,
                         AstmMessage = astmBytes
                     });
                     return;
                 }
 
                 // ACKED is set only after the ENQ, every frame and the EOT have all succeeded.
-                await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ACKED");
+                await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ACKED");
                 OnStatusChanged($"Задание {order.Uuid} подтверждено анализатором");
                 OnStatisticsChanged();
             }
@@ -373,7 +373,7 @@ namespace Selvaren.Services
                 // original exception from the log.
                 try
                 {
-                    await _orderQueue.UpdateOrderStatusAsync(order.TalrolioId, "ERROR", ex.Message);
+                    await _orderQueue.UpdateOrderStatusAsync(order.UritId, "ERROR", ex.Message);
                 }
                 catch (Exception) { }
 
@@ -381,7 +381,7 @@ namespace Selvaren.Services
                 {
                     ErrorCode = "RAErr016",
                     Uuid = order.Uuid,
-                    TalrolioId = order.TalrolioId
+                    TalrolioId = order.UritId
                 });
             }
             finally
