@@ -46,8 +46,11 @@ namespace Selvaren.Communication
                 // its timeout.
                 if (data[0] == ASTM_ACK)
                 {
-                    _pendingAckTcs.TrySetResult(true);
+                    // Cleared before completing: the waiter's continuation may run inline here
+                    // and register the next wait, which must not be wiped afterwards.
+                    var tcs = _pendingAckTcs;
                     _pendingAckTcs = null;
+                    tcs.TrySetResult(true);
                     // For example, three bytes starting with ACK leave the two that follow. A lone
                     // ACK gives an empty array, never null.
                     remaining = data.Length > 1 ? Subarray(data, 1, data.Length - 1) : new byte[0];
