@@ -74,7 +74,8 @@ namespace Selvaren.Services
 
             // Запускаем периодический опрос
             var pollingInterval = GetPollingIntervalMs();
-            _pollingTimer = new System.Threading.Timer(OnPollingTimer, null, 0, pollingInterval);
+            // The first poll runs below; the timer takes over one interval later.
+            _pollingTimer = new System.Threading.Timer(OnPollingTimer, null, pollingInterval, pollingInterval);
 
             OnStatusChanged("Опрос сервера запущен");
 
