@@ -28,12 +28,16 @@ namespace Selvaren
 
         private SelvarenConfiguration _config;
         private SelvarenAdapterServices _services;
+        private readonly bool _configured;
         private int _page = 1;
 
         public MainForm()
         {
             InitializeUI();
-            Load += MainForm_Load;
+            // Настройка до запуска цикла сообщений: «Выход» первого запуска вызывает
+            // Application.Exit, который во вложенном модальном цикле не завершает Mono.
+            _configured = EnsureConfiguration();
+            Load += (s, e) => { if (_configured) StartServices(); else Close(); };
             FormClosed += (s, e) => _services?.Dispose();
         }
 
@@ -82,25 +86,19 @@ namespace Selvaren
 
         /// <summary>
         /// Нет файла настроек — настройка первого запуска; настройки с ошибками — показать их и
-        /// открыть настройки. Отказ от настройки закрывает программу.
+        /// открыть настройки. Возвращает false, если настройка не сохранена.
         /// </summary>
-        private void MainForm_Load(object sender, EventArgs e)
+        private bool EnsureConfiguration()
         {
             if (!SelvarenConfigurationManager.ConfigFileExists())
-            {
-                if (!EditSettings(true)) { Close(); return; }
-            }
-            else
-            {
-                _config = SelvarenConfigurationManager.LoadConfiguration() ?? new SelvarenConfiguration();
-                var validation = new SelvarenConfigValidator(_config).Validate();
-                if (!validation.IsValid)
-                {
-                    MessageBox.Show("Исправьте настройки:\n- " + string.Join("\n- ", validation.Errors), "Ошибка настроек", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    if (!EditSettings(false)) { Close(); return; }
-                }
-            }
-            StartServices();
+                return EditSettings(true);
+
+            _config = SelvarenConfigurationManager.LoadConfiguration() ?? new SelvarenConfiguration();
+            var validation = new SelvarenConfigValidator(_config).Validate();
+            if (validation.IsValid)
+                return true;
+            MessageBox.Show("Исправьте настройки:\n- " + string.Join("\n- ", validation.Errors), "Ошибка настроек", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return EditSettings(false);
         }
 
         private bool EditSettings(bool isFirstRun)
