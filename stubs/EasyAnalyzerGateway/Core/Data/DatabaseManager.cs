@@ -21,7 +21,7 @@ namespace EasyAnalyzerGateway.Core.Data
         public SQLiteConnection GetConnection()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_fullPath));
-            var connection = new SQLiteConnection($"Data Source={_fullPath}");
+            var connection = new SQLiteConnection($"Data Source={_fullPath};BusyTimeout=30000");
             connection.Open();
             return connection;
         }
