@@ -102,4 +102,108 @@ namespace Selvaren.Tests
 
         public void Dispose() => _listener.Close();
     }
+
+    /// <summary>
+    /// Analyzer side on loopback: connects to the adapter, answers ENQ and frames with ACK when
+    /// told to, keeps the text of frames it gets and sends ASTM messages like a real device.
+    /// </summary>
+    sealed class TestAnalyzer : IDisposable
+    {
+        private readonly TcpClient _client;
+        private readonly NetworkStream _stream;
+        private readonly List<byte> _replies = new List<byte>();
+        public readonly List<string> Frames = new List<string>();
+        public bool AnswerWithAck = true;
+
+        public TestAnalyzer(int port)
+        {
+            _client = new TcpClient("127.0.0.1", port);
+            _stream = _client.GetStream();
+            Task.Run(ReadLoop);
+        }
+
+        private void ReadLoop()
+        {
+            var frame = new List<byte>();
+            int b;
+            try
+            {
+                while ((b = _stream.ReadByte()) >= 0)
+                {
+                    if (frame.Count > 0 || b == 0x02)
+                    {
+                        frame.Add((byte)b);
+                        if (b != 0x0A) continue;
+                        lock (Frames) Frames.Add(Encoding.UTF8.GetString(frame.ToArray()));
+                        frame.Clear();
+                        if (AnswerWithAck) _stream.WriteByte(0x06);
+                    }
+                    else if (b == 0x05) { if (AnswerWithAck) _stream.WriteByte(0x06); }
+                    else lock (_replies) _replies.Add((byte)b);
+                }
+            }
+            catch (IOException) { }
+        }
+
+        /// <summary>Sends raw bytes and returns the adapter's one-byte answer (ACK or NAK).</summary>
+        public async Task<byte> Exchange(byte[] data)
+        {
+            lock (_replies) _replies.Clear();
+            _stream.Write(data, 0, data.Length);
+            Assert.True(await TestSupport.WaitUntil(() => { lock (_replies) return _replies.Count > 0; }), "no answer from the adapter");
+            lock (_replies) return _replies[0];
+        }
+
+        /// <summary>ENQ, one frame per record, EOT; every step must be ACKed.</summary>
+        public async Task SendMessage(params string[] records)
+        {
+            Assert.Equal(0x06, await Exchange(new byte[] { 0x05 }));
+            for (int i = 0; i < records.Length; i++)
+                Assert.Equal(0x06, await Exchange(Frame(i + 1, records[i])));
+            _stream.WriteByte(0x04);
+        }
+
+        public static byte[] Frame(int number, string record)
+        {
+            var body = Encoding.UTF8.GetBytes((number % 8) + record + "\r\x03");
+            return new byte[] { 0x02 }.Concat(body).Concat(Encoding.ASCII.GetBytes((body.Sum(b => b) % 256).ToString("X2") + "\r\n")).ToArray();
+        }
+
+        public void Dispose() => _client.Close();
+    }
+
+    /// <summary>HL7 receiver on loopback: keeps each MLLP message and answers MSA|AA or MSA|AE.</summary>
+    sealed class TestMllpServer : IDisposable
+    {
+        private readonly TcpListener _listener;
+        public readonly List<string> Messages = new List<string>();
+        public string AckCode = "AA";
+
+        public TestMllpServer(int port)
+        {
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = await _listener.AcceptTcpClientAsync(); } catch { return; }
+                    using (client)
+                    {
+                        var stream = client.GetStream();
+                        var message = new List<byte>();
+                        int b;
+                        while ((b = stream.ReadByte()) >= 0 && b != 0x1C)
+                            if (b != 0x0B) message.Add((byte)b);
+                        lock (Messages) Messages.Add(Encoding.UTF8.GetString(message.ToArray()));
+                        var ack = Encoding.UTF8.GetBytes($"\x0bMSH|^~\\&|LIS||||||ACK|1|P|2.5\rMSA|{AckCode}|1\r\x1c\r");
+                        stream.Write(ack, 0, ack.Length);
+                    }
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
 }

@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Selvaren.Services;
+using Xunit;
+
+namespace Selvaren.Tests
+{
+    public class OrderPushTests
+    {
+        private const string Order = "[{\"Uuid\":\"u-21\",\"UritId\":21,\"NameOfOwner\":\"Иванова\",\"NameOfAnimal\":\"Мурка\",\"ResearchRequest\":[\"ALB\",\"K\"]}]";
+
+        private static async Task<string> PushAndWait(bool analyzerAcks, params string[] finalStatuses)
+        {
+            using (var server = new TestHttpServer())
+            {
+                server.Responses["/api/orders"] = Tuple.Create(200, "[]");
+                var config = TestSupport.Config(server.BaseUrl);
+                config.PushOrdersEnabled = true;
+                config.TimeoutMs = 1000;
+                using (var services = new SelvarenAdapterServices(config))
+                {
+                    services.Start();
+                    using (var analyzer = new TestAnalyzer(config.AnalyzerListenPort) { AnswerWithAck = analyzerAcks })
+                    {
+                        Assert.True(await TestSupport.WaitUntil(() => services.Transport.IsOpen));
+                        server.Responses["/api/orders"] = Tuple.Create(200, Order);
+                        await services.Workflow.RequestOrdersAsync();
+
+                        string status = null;
+                        Assert.True(await TestSupport.WaitUntil(async () =>
+                            finalStatuses.Contains(status = (await services.Orders.GetOrderByUritIdAsync(21))?.Status)));
+                        if (analyzerAcks)
+                            Assert.Contains(analyzer.Frames, f => f.Contains("O|1|21||^^^ALB\\^^^K|R|"));
+                        return status;
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Pushed_order_acknowledged_by_the_analyzer_ends_acked()
+        {
+            Assert.Equal("ACKED", await PushAndWait(true, "ACKED", "ERROR"));
+        }
+
+        [Fact]
+        public async Task Pushed_order_without_ack_ends_in_error()
+        {
+            Assert.Equal("ERROR", await PushAndWait(false, "ACKED", "ERROR"));
+        }
+    }
+}
