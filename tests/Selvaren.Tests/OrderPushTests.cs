@@ -14,13 +14,14 @@ namespace Selvaren.Tests
         {
             using (var server = new TestHttpServer())
             {
-                server.Responses["/api/orders"] = Tuple.Create(200, "[]");
                 var config = TestSupport.Config(server.BaseUrl);
                 config.PushOrdersEnabled = true;
                 config.TimeoutMs = 1000;
                 using (var services = new SelvarenAdapterServices(config))
                 {
-                    services.Start();
+                    // No poll timer here: the test polls once, as the "request orders" button does.
+                    services.Transport.Start();
+                    services.Exchange.Start();
                     using (var analyzer = new TestAnalyzer(config.AnalyzerListenPort) { AnswerWithAck = analyzerAcks })
                     {
                         Assert.True(await TestSupport.WaitUntil(() => services.Transport.IsOpen));
