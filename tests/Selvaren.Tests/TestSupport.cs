@@ -145,6 +145,8 @@ namespace Selvaren.Tests
             catch (IOException) { }
         }
 
+        public Task Write(byte[] data) => _stream.WriteAsync(data, 0, data.Length);
+
         /// <summary>Sends raw bytes and returns the adapter's one-byte answer (ACK or NAK).</summary>
         public async Task<byte> Exchange(byte[] data)
         {
