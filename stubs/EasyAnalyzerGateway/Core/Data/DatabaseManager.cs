@@ -26,10 +26,15 @@ namespace EasyAnalyzerGateway.Core.Data
             return connection;
         }
 
-        /// <summary>Creates the database file; adapters add their own tables.</summary>
+        /// <summary>
+        /// Creates the database file in WAL mode, so readers and the writer do not wait for each
+        /// other; adapters add their own tables.
+        /// </summary>
         public void InitializeDatabase()
         {
-            using (GetConnection()) { }
+            using (var connection = GetConnection())
+            using (var cmd = new SQLiteCommand("PRAGMA journal_mode=WAL;", connection))
+                cmd.ExecuteNonQuery();
         }
     }
 
