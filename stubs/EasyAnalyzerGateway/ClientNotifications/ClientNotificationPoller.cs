@@ -38,7 +38,7 @@ namespace EasyAnalyzerGateway.ClientNotifications
         {
             if (!_config.NotificationsEnabled || _timer != null) return;
             var seconds = _config.NotificationsPollingIntervalSeconds > 0 ? _config.NotificationsPollingIntervalSeconds : 60;
-            _timer = new Timer(_ => PollAsync(), null, 0, seconds * 1000);
+            _timer = new Timer(async _ => await PollAsync(), null, 0, seconds * 1000);
         }
 
         public void Stop()
