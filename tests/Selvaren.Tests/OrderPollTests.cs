@@ -21,7 +21,9 @@ namespace Selvaren.Tests
                     var stored = await services.Orders.GetOrderByUritIdAsync(7);
                     Assert.Equal("Барсик", stored.NameOfAnimal);
                     Assert.Equal(new[] { "ALB", "CHE" }, stored.ResearchRequest);
-                    Assert.Contains("/api/orders?equipmentId=EQ-TEST-1", server.Requests);
+                    // One poll at start; the timer's first one comes an interval later.
+                    await Task.Delay(300);
+                    Assert.Single(server.Requests, "/api/orders?equipmentId=EQ-TEST-1");
                 }
             }
         }
