@@ -170,7 +170,6 @@ namespace Selvaren
         private async void BtnRequestOrders_Click(object sender, EventArgs e)
         {
             await _services.Workflow.RequestOrdersAsync();
-            await RefreshOrdersAsync();
         }
 
         private async void BtnSendOrder_Click(object sender, EventArgs e)
