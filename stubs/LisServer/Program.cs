@@ -39,20 +39,28 @@ namespace LisServer
             while (true)
             {
                 var context = http.GetContext();
-                var path = context.Request.Url.AbsolutePath.TrimEnd('/');
-                string body = null;
-                if (context.Request.QueryString["equipmentId"] == equipmentId)
+                try
                 {
-                    if (path == "/api/ping") body = "{\"status\":\"ok\"}";
-                    else if (path == "/api/orders") body = File.ReadAllText(args[3], Encoding.UTF8);
-                    else if (path == "/api/notifications") body = args.Length > 4 ? File.ReadAllText(args[4], Encoding.UTF8) : "[]";
+                    var path = context.Request.Url.AbsolutePath.TrimEnd('/');
+                    string body = null;
+                    if (context.Request.QueryString["equipmentId"] == equipmentId)
+                    {
+                        if (path == "/api/ping") body = "{\"status\":\"ok\"}";
+                        else if (path == "/api/orders") body = File.ReadAllText(args[3], Encoding.UTF8);
+                        else if (path == "/api/notifications") body = args.Length > 4 ? File.ReadAllText(args[4], Encoding.UTF8) : "[]";
+                    }
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss} GET {context.Request.Url.PathAndQuery} -> {(body == null ? 404 : 200)}");
+                    var bytes = Encoding.UTF8.GetBytes(body ?? "unknown path or equipmentId");
+                    context.Response.StatusCode = body == null ? 404 : 200;
+                    context.Response.ContentType = "application/json; charset=utf-8";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
                 }
-                Console.WriteLine($"{DateTime.Now:HH:mm:ss} GET {context.Request.Url.PathAndQuery} -> {(body == null ? 404 : 200)}");
-                var bytes = Encoding.UTF8.GetBytes(body ?? "unknown path or equipmentId");
-                context.Response.StatusCode = body == null ? 404 : 200;
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                catch (Exception ex)
+                {
+                    // Mono closes an idle keep-alive connection after ~15 s; one failed answer must not end the stand-in
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss} GET {context.Request.Url.PathAndQuery} failed: {ex.Message}");
+                }
             }
         }
 
