@@ -139,11 +139,11 @@ namespace Selvaren
         {
             try
             {
-                var total = await _services.Orders.GetTotalOrdersCountAsync();
+                var stats = await _services.OrderQueue.GetStatisticsAsync();
+                var total = stats.Total;
                 var pages = Math.Max(1, (total + PageSize - 1) / PageSize);
                 _page = Math.Max(1, Math.Min(_page, pages));
                 var orders = await _services.Orders.GetAllOrdersAsync(_page, PageSize);
-                var stats = await _services.OrderQueue.GetStatisticsAsync();
 
                 lblStatistics.Text = $"Всего: {stats.Total}   Новые: {stats.New}   Отправлены: {stats.Sent}   Подтверждены: {stats.Acked}   Ошибки: {stats.Error}";
                 lvOrders.BeginUpdate();
