@@ -34,6 +34,9 @@ namespace Selvaren.Services
         // Счётчик активных отправок на анализатор
         private readonly object _sendLock = new object();
         private int _activeSendCount = 0;
+        // One handshake at a time on the analyzer connection, and one poll at a time.
+        private readonly System.Threading.SemaphoreSlim _sendGate = new System.Threading.SemaphoreSlim(1, 1);
+        private readonly System.Threading.SemaphoreSlim _pollGate = new System.Threading.SemaphoreSlim(1, 1);
 
         public event EventHandler<string> StatusChanged;
         public event EventHandler<OrderQueueStatistics> StatisticsChanged;
@@ -132,6 +135,7 @@ namespace Selvaren.Services
         /// </summary>
         private async System.Threading.Tasks.Task<ServerResponse<List<RequestPost>>> PollServerAsync()
         {
+            await _pollGate.WaitAsync();
             try
             {
                 OnStatusChanged("Опрос сервера...");
@@ -222,6 +226,10 @@ namespace Selvaren.Services
                     Message = ex.Message
                 };
             }
+            finally
+            {
+                _pollGate.Release();
+            }
         }
 
         /// <summary>
@@ -236,6 +244,7 @@ namespace Selvaren.Services
                 _activeSendCount++;
             }
 
+            await _sendGate.WaitAsync();
             try
             {
                 OnStatusChanged($"Отправка задания {order.Uuid} на анализатор...");
@@ -391,6 +400,7 @@ namespace Selvaren.Services
                 {
                     _activeSendCount--;
                 }
+                _sendGate.Release();
             }
         }
 

@@ -50,5 +50,37 @@ namespace Selvaren.Tests
         {
             Assert.Equal("ERROR", await PushAndWait(false, "ACKED", "ERROR"));
         }
+
+        [Fact]
+        public async Task Two_orders_from_overlapping_polls_are_each_pushed_once_and_acked()
+        {
+            using (var server = new TestHttpServer())
+            {
+                var config = TestSupport.Config(server.BaseUrl);
+                config.PushOrdersEnabled = true;
+                using (var services = new SelvarenAdapterServices(config))
+                {
+                    services.Transport.Start();
+                    services.Exchange.Start();
+                    using (var analyzer = new TestAnalyzer(config.AnalyzerListenPort))
+                    {
+                        Assert.True(await TestSupport.WaitUntil(() => services.Transport.IsOpen));
+                        server.Responses["/api/orders"] = Tuple.Create(200, Order.Replace("}]", "},{\"Uuid\":\"u-22\",\"UritId\":22,\"ResearchRequest\":[\"K\"]}]"));
+                        // The poll timer and the "request orders" button at the same moment.
+                        await Task.WhenAll(services.Workflow.RequestOrdersAsync(), services.Workflow.RequestOrdersAsync());
+
+                        Assert.True(await TestSupport.WaitUntil(async () =>
+                            (await services.Orders.GetOrderByUritIdAsync(21))?.Status == "ACKED" &&
+                            (await services.Orders.GetOrderByUritIdAsync(22))?.Status == "ACKED"));
+                        await Task.Delay(500);
+                        lock (analyzer.Frames)
+                        {
+                            Assert.Single(analyzer.Frames, f => f.Contains("O|1|21|"));
+                            Assert.Single(analyzer.Frames, f => f.Contains("O|1|22|"));
+                        }
+                    }
+                }
+            }
+        }
     }
 }
