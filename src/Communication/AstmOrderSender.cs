@@ -118,10 +118,14 @@ namespace Selvaren.Communication
                 lock (_lock)
                 {
                     // Runs on every exit, including timeout and send failure, so the next send can
-                    // start. TrySetResult does nothing if the ACK already completed the task.
+                    // start. Only this call's own wait is cleared; one that a later send has
+                    // registered since is left running.
                     // After a timeout, a late ACK finds no wait and stays in the incoming data.
-                    _pendingAckTcs?.TrySetResult(false);
-                    _pendingAckTcs = null;
+                    if (_pendingAckTcs == tcs)
+                    {
+                        tcs.TrySetResult(false);
+                        _pendingAckTcs = null;
+                    }
                 }
             }
         }
@@ -168,8 +172,11 @@ namespace Selvaren.Communication
             {
                 lock (_lock)
                 {
-                    _pendingAckTcs?.TrySetResult(false);
-                    _pendingAckTcs = null;
+                    if (_pendingAckTcs == tcs)
+                    {
+                        tcs.TrySetResult(false);
+                        _pendingAckTcs = null;
+                    }
                 }
             }
         }
