@@ -235,7 +235,7 @@ namespace Selvaren.Services
             var unreportable = new List<string>();
             var instrumentCodes = new List<string>();
             var raw = new System.Text.StringBuilder();
-            DateTime analysisTime = DateTime.Now;
+            DateTime analysisTime = DateTime.MinValue;
             string sampleType = "";
 
             foreach (var row in fragments)

@@ -107,9 +107,10 @@ namespace Selvaren.Tests
         [Fact]
         public Task Idle_sweep_sends_an_incomplete_order_after_the_silence() => WithAdapter(async (services, lis, analyzer) =>
         {
+            var received = DateTime.Now.AddMinutes(-11);
             await services.ResultBuffer.UpsertFragmentAsync(new SelvarenResultBufferRow
             {
-                SpecimenId = "31", TestCode = "ALB", AdapterKey = "ALB", Value = "32.5", ReceivedAt = DateTime.Now.AddMinutes(-11)
+                SpecimenId = "31", TestCode = "ALB", AdapterKey = "ALB", Value = "32.5", ReceivedAt = received
             });
             await services.ResultBuffer.UpsertFragmentAsync(new SelvarenResultBufferRow
             {
@@ -118,7 +119,10 @@ namespace Selvaren.Tests
 
             await services.Exchange.FlushIdleAsync();
 
-            Assert.Contains("\rOBX|1|ST|ALB||32.5||||||F\r", Assert.Single(lis.Messages));
+            var message = Assert.Single(lis.Messages);
+            Assert.Contains("\rOBX|1|ST|ALB||32.5||||||F\r", message);
+            // The analysis time is the last fragment's receipt, not the sweep's own time.
+            Assert.Contains("\rOBR|1|u-31|31||||" + received.ToString("yyyyMMddHHmmss") + "\r", message);
             Assert.False(await services.ResultBuffer.WasSentAsync("77"));
         });
     }
