@@ -72,8 +72,9 @@ namespace Selvaren.Data
                 try
                 {
                     // Runs inside the same transaction, so a rollback also restores the order
-                    // removed here.
-                    await CleanOldOrdersIfNeededAsync(connection, transaction);
+                    // removed here. A re-save replaces its own row, so it removes none.
+                    if (await GetOrderByUritIdAsync(order.UritId) == null)
+                        await CleanOldOrdersIfNeededAsync(connection, transaction);
 
                     string sql = @"
                 INSERT OR REPLACE INTO selvaren_orders 
