@@ -35,7 +35,6 @@ namespace Selvaren.Parsers
 
             string specimenId = "";
             string sampleType = "";
-            bool shouldProcess = true;
 
             // Extract analysis timestamp from the H record. H format:
             //   H|\^&|...|<timestamp>
@@ -77,11 +76,10 @@ namespace Selvaren.Parsers
                 // message.
                 specimenId = ExtractSampleId(fields);
                 sampleType = ExtractSampleType(fields);
-                shouldProcess = IsSampleType(sampleType);
 
                 // A QC or calibration order drops every R record in the message, not just those
                 // after it.
-                if (!shouldProcess)
+                if (!ShouldProcessSampleType(sampleType))
                     return null;
 
                 break;
@@ -248,7 +246,7 @@ namespace Selvaren.Parsers
         /// <summary>
         /// Check if sample type should be processed (filter out QC, calibration)
         /// </summary>
-        private static bool IsSampleType(string sampleType)
+        private static bool ShouldProcessSampleType(string sampleType)
         {
             // A missing type means the sample is processed.
             if (string.IsNullOrEmpty(sampleType))
@@ -279,13 +277,12 @@ namespace Selvaren.Parsers
             if (resultFields.Length <= 3)
                 return false;
 
-            // Field 2 holds the test ID, despite the variable name.
-            string r3Field = ExtractParamCode(resultFields[2]);
-            if (string.IsNullOrEmpty(r3Field))
+            string paramCode = ExtractParamCode(resultFields[2]);
+            if (string.IsNullOrEmpty(paramCode))
                 return false;
 
             // Unknown numbers pass through trimmed, so "99" stays "99".
-            instrumentCode = SelvarenParameterMapper.ToCode(r3Field);
+            instrumentCode = SelvarenParameterMapper.ToCode(paramCode);
 
             string valueStr = resultFields[3];
             // Empty value and error sentinels ("---", "-E-") are reported as unreportable.
@@ -306,10 +303,10 @@ namespace Selvaren.Parsers
         /// The canonical position is component[3], with a fallback to the first
         /// non-empty component.
         /// </summary>
-        private static string ExtractParamCode(string r3Field)
+        private static string ExtractParamCode(string testIdField)
         {
-            if (string.IsNullOrEmpty(r3Field)) return "";
-            var components = r3Field.Split('^');
+            if (string.IsNullOrEmpty(testIdField)) return "";
+            var components = testIdField.Split('^');
             // "^^^30" gives "30" from component 3. "30" alone falls back to the first non-empty
             // component.
             if (components.Length > 3 && !string.IsNullOrEmpty(components[3]))
