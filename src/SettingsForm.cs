@@ -286,9 +286,9 @@ namespace Selvaren
         {
             // Ports and the polling interval fall back to the shown defaults when zero or
             // negative. A null URL gets the default address, but an empty one is shown empty.
-            txtAdapterPort.Text = _config.AdapterPort > 0 ? _config.AdapterPort.ToString() : 5067.ToString();
+            txtAdapterPort.Text = _config.AdapterPort > 0 ? _config.AdapterPort.ToString() : "5067";
             txtServerBaseUrl.Text = _config.ServerBaseUrl ?? "http://203.0.113.10:2233";
-            txtPollingInterval.Text = _config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds.ToString() : 30.ToString();
+            txtPollingInterval.Text = _config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds.ToString() : "30";
             txtResultIdleTimeoutMinutes.Text = _config.GetResultIdleTimeoutMinutes().ToString();
             txtAnalyzerListenPort.Text = (_config.AnalyzerListenPort > 0 ? _config.AnalyzerListenPort : 5068).ToString();
             if (chkPushOrdersEnabled != null) chkPushOrdersEnabled.Checked = _config.PushOrdersEnabled;
@@ -326,11 +326,11 @@ namespace Selvaren
                 var equipmentId = txtEquipmentId.Text.Trim();
                 if (equipmentId.Length < 5 || equipmentId.Length > 128)
                 {
-                    validationErrors.Add($"Код оборудования (должен быть от 5 до 128 символов)");
+                    validationErrors.Add("Код оборудования (должен быть от 5 до 128 символов)");
                 }
                 else if (!IsValidEquipmentId(equipmentId))
                 {
-                    validationErrors.Add($"Код оборудования (разрешены только A-Z, a-z, 0-9, -, _)");
+                    validationErrors.Add("Код оборудования (разрешены только A-Z, a-z, 0-9, -, _)");
                 }
             }
             if (string.IsNullOrWhiteSpace(txtLogRetentionDays.Text) || !int.TryParse(txtLogRetentionDays.Text.Trim(), out int days) || days < 0 || days > 365)

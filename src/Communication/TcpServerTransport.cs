@@ -200,8 +200,7 @@ namespace Selvaren.Communication
 
                 RaiseLog($"TCP: анализатор подключен ({client.Client.RemoteEndPoint})");
 
-                var currentClient = client;
-                Task.Run(() => ReadLoopAsync(currentClient, stream, token));
+                Task.Run(() => ReadLoopAsync(client, stream, token));
             }
         }
 

@@ -236,7 +236,6 @@ namespace Selvaren.Services
             var instrumentCodes = new List<string>();
             var raw = new System.Text.StringBuilder();
             DateTime analysisTime = DateTime.MinValue;
-            string sampleType = "";
 
             foreach (var row in fragments)
             {
@@ -284,7 +283,7 @@ namespace Selvaren.Services
                 SpecimenId = specimenKey,
                 Uuid = order?.Uuid,
                 AnalysisDateTime = analysisTime,
-                SampleType = sampleType,
+                SampleType = "",
                 Results = results,
                 UnreportableCodes = unreportable,
                 ReceivedInstrumentCodes = instrumentCodes
